@@ -1,5 +1,4 @@
 using Avalonia.Threading;
-using PstKit.Core.Engine;
 
 namespace PstKit.App.ViewModels;
 

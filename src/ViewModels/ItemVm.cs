@@ -2,13 +2,7 @@ using System.Runtime.InteropServices;
 using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
-using PstKit.Core.Analysis;
-using PstKit.Core.Index;
-using PstKit.Core.Ltp;
 using PstKit.Core.Preview;
-using PstKit.Core.Pst;
-using PstKit.Core.Recover;
-using PstKit.Core.Storage;
 
 namespace PstKit.App.ViewModels;
 

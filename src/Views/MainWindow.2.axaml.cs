@@ -18,7 +18,7 @@ public partial class MainWindow : global::Avalonia.Controls.Window
         button.Classes.Add("link");
         // The item's own DataContext is the clicked entry, so the command is looked up on the
         // enclosing Window's view model instead.
-        button.Bind(Button.CommandProperty, new Binding("DataContext.OpenRecentCommand")
+        button.Bind(Button.CommandProperty, new Binding("DataContext.PickFoundCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
         });

@@ -12,11 +12,6 @@ namespace PstKit.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>Two-line item row: icon, title and date on top; secondary line and size (with optional badge icon) below.</summary>
     private static Control BuildItemRow()
     {
@@ -84,7 +79,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(badge, 2);
 
         var badgeIcon = new PathIcon { Width = 13, Height = 13 };
-        badgeIcon.Bind(PathIcon.DataProperty, new Binding("AttachmentIcon"));
+        badgeIcon.Bind(PathIcon.DataProperty, new Binding("AttachIcon"));
         // When HasAttachments is false the icon is hidden and the panel lays out only the size
         // text, leaving no gap.
         badgeIcon.Bind(Visual.IsVisibleProperty, new Binding("HasAttachments"));

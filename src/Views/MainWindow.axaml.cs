@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -24,6 +25,8 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        ItemList.ItemTemplate = new FuncDataTemplate<ItemVm>((_, _) => BuildItemRow());
+        FoundList.ItemTemplate = RecentItemTemplate;
 
         // Highlight the drop zone while a drag is over it; DragLeave, a drop on the zone or a drop
         // anywhere on the window removes the "dragover" class.
