@@ -97,10 +97,11 @@ public sealed class LicenseManager(string productCode, string publicKey, string 
     private LicenseInfo? Read(string key)
     {
         string[] parts = key.Split('.');
+        if (parts.Length != 2) return null;
         byte[] body;
         try { body = Convert.FromBase64String(parts[0]); }
         catch (FormatException) { return null; }
-        if (parts.Length != 2 || !Verify(publicKey, body, parts[1])) return null;
+        if (!Verify(publicKey, body, parts[1])) return null;
         string[] fields = Encoding.UTF8.GetString(body).Split('\n');
         return fields.Length == 4 && fields[0] == productCode ? new LicenseInfo(fields[1], fields[2], fields[3] == "1") : null;
     }
