@@ -13,7 +13,6 @@ public sealed record Branding
     public string Tagline { get; init; } = "";
     public string Description { get; init; } = "";
     public string Website { get; init; } = "https://example.com";
-    public string SalesEmail { get; init; } = "sales@example.com";
     public string ProductCode { get; init; } = "";
     public string PublicKey { get; init; } = "";
     public string ActivationPublicKey { get; init; } = "";
@@ -42,5 +41,5 @@ public sealed record Branding
 
     /// <summary>A mailto: address to the sales address with the subject and body filled in.</summary>
     public string MailTo(string subject, string body)
-        => $"mailto:{SalesEmail}?subject={Uri.EscapeDataString(subject)}&body={Uri.EscapeDataString(body)}";
+        => $"mailto:sales@example.com?subject={Uri.EscapeDataString(subject)}&body={Uri.EscapeDataString(body)}";
 }
