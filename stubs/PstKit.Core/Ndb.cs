@@ -73,7 +73,8 @@ public sealed class PstFile : IDisposable
             throw new IOException("Its folders and items cannot be read.");
         }
         if (Pff.libpff_file_is_corrupted(file.Handle, 0) == 1) file.Ndb.Issues.Add("The file is marked as damaged.");
-        for (int i = 0; i < Pff.Count(file.Handle, Pff.libpff_file_get_number_of_orphan_items); i++)
+        int orphans = Pff.Count(file.Handle, Pff.libpff_file_get_number_of_orphan_items);
+        for (int i = 0; i < orphans; i++)
         {
             nint item = 0;
             if (Pff.libpff_file_get_orphan_item(file.Handle, i, ref item, 0) != 1) continue;
@@ -124,12 +125,13 @@ public sealed class PstFile : IDisposable
     {
         lock (Sync)
         {
-            if (Pff.libpff_file_recover_items(Handle, (byte)(deep ? 1 | 2 : 0), 0) == 1)
-                for (int i = 0; i < Pff.Count(Handle, Pff.libpff_file_get_number_of_recovered_items); i++)
-                {
-                    nint item = 0;
-                    if (Pff.libpff_file_get_recovered_item(Handle, i, ref item, 0) == 1) _recovered.Add(item);
-                }
+            int found = Pff.libpff_file_recover_items(Handle, (byte)(deep ? 1 | 2 : 0), 0) == 1
+                ? Pff.Count(Handle, Pff.libpff_file_get_number_of_recovered_items) : 0;
+            for (int i = 0; i < found; i++)
+            {
+                nint item = 0;
+                if (Pff.libpff_file_get_recovered_item(Handle, i, ref item, 0) == 1) _recovered.Add(item);
+            }
             return _recovered;
         }
     }
