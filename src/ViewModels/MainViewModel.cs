@@ -444,8 +444,10 @@ public sealed partial class MainViewModel : ObservableObject
                 if (attempt.File.Ndb.Issues.Count == 0) return (attempt, false);
             }
             catch (Exception ex) when (ex is Ndb.PstFormatException or IOException or InvalidDataException) { }
+            catch { attempt?.Dispose(); throw; }
             // Reached after a rejected file or one of the listed exceptions; any other exception
-            // type propagates to ScanAsync and is shown as an error without a repair attempt.
+            // type closes the attempt and propagates to ScanAsync, where it is shown as an error
+            // without a repair attempt.
             attempt?.Dispose();
         }
         // The second value is true only when a conversion fell back to the repair engine, and it
@@ -519,11 +521,13 @@ public sealed partial class MainViewModel : ObservableObject
     /// </summary>
     private async Task LoadItemsAsync(PreviewSession session, uint nid, string name)
     {
+        int load = ++_itemsLoad;
         try
         {
             List<PreviewItem> items = await Task.Run(() => session.GetItems(nid, MaxListedItems));
-            // The selection may have moved on while this was reading.
-            if (SelectedFolder?.Nid != nid) return;
+            // The selection may have moved on while this was reading, or a later load of the same
+            // folder may have started; only the latest load fills the list.
+            if (load != _itemsLoad || SelectedFolder?.Nid != nid) return;
 
             foreach (PreviewItem item in items) Items.Add(ItemVm.Create(item));
             ItemsHeader = items.Count == 0 ? $"{name} · empty"
@@ -535,6 +539,8 @@ public sealed partial class MainViewModel : ObservableObject
             ItemsHeader = $"{name} · could not be listed ({ex.Message})";
         }
     }
+
+    private int _itemsLoad;
 
     /// <summary>The preview is capped; 5,000 rows is already far more than fits on screen.</summary>
     private const int MaxListedItems = 5_000;
