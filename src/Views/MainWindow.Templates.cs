@@ -6,7 +6,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 
-public partial class MainWindow : global::Avalonia.Controls.Window
+public partial class MainWindow : Window
 {
     private static readonly FuncDataTemplate<object> RecentItemTemplate = new((_, _) =>
     {
