@@ -1,7 +1,4 @@
-using System.Runtime.InteropServices;
 using Avalonia.Media;
-using Avalonia.Threading;
-using CommunityToolkit.Mvvm.ComponentModel;
 using PstKit.Core.Preview;
 
 namespace PstKit.App.ViewModels;

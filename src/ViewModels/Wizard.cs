@@ -1,5 +1,3 @@
-using Avalonia.Threading;
-
 namespace PstKit.App.ViewModels;
 
 /// <summary>
