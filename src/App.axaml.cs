@@ -78,7 +78,7 @@ public class App : Application
             // file; "--repair" may appear anywhere in the list.
             if (args != null && args.Length > 0 && File.Exists(args[0]))
             {
-                if (System.Linq.Enumerable.Contains(args, "--repair"))
+                if (args.Contains("--repair"))
                     vm.ChooseRepairCommand.Execute(null);
                 else
                     vm.ChooseConvertCommand.Execute(null);

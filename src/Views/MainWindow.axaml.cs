@@ -110,10 +110,9 @@ public partial class MainWindow : Window
         var path = dropped?
             .Select(f => f.TryGetLocalPath())
             .FirstOrDefault(p => p is not null);
-        var chosen = path;
-        if (chosen is not null)
+        if (path is not null)
         {
-            Vm.SetSource(chosen);
+            Vm.SetSource(path);
         }
 
         e.Handled = true;

@@ -36,7 +36,7 @@ public sealed class SplashWindow : Window
         {
             Background = Brushes.White,
             CornerRadius = new CornerRadius(16),
-            BorderBrush = new SolidColorBrush(Color.Parse("#E4E8EE"), 1),
+            BorderBrush = new SolidColorBrush(Color.Parse("#E4E8EE")),
             BorderThickness = new Thickness(1),
             ClipToBounds = true
         };
@@ -54,13 +54,13 @@ public sealed class SplashWindow : Window
             Height = 4,
             MinHeight = 4,
             Foreground = accent,
-            Background = new SolidColorBrush(Color.Parse("#EEF1F5"), 1)
+            Background = new SolidColorBrush(Color.Parse("#EEF1F5"))
         });
         loading.Children.Add(new TextBlock
         {
             Text = $"Version {version}  ·  Starting…",
             FontSize = 12,
-            Foreground = new SolidColorBrush(Color.Parse("#667085"), 1),
+            Foreground = new SolidColorBrush(Color.Parse("#667085")),
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center
         });
         root.Children.Add(loading);
@@ -86,7 +86,7 @@ public sealed class SplashWindow : Window
             Text = brand.Tagline,
             FontSize = 18,
             FontWeight = FontWeight.SemiBold,
-            Foreground = new SolidColorBrush(Color.Parse("#101828"), 1),
+            Foreground = new SolidColorBrush(Color.Parse("#101828")),
             HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center
         });
         // The logo goes in last because a DockPanel gives its final child the space left between
