@@ -179,14 +179,14 @@ public sealed partial class MainViewModel : ObservableObject
         License.IsLicensed ? "Licensed to " + License.Info!.Licensee
         : License.NeedsActivation ? "Your license is not active on this PC. Open \"Enter license key\" to activate it."
         : DemoUsedUp ? "Buy a license to save your complete mailbox."
-        : $"{FreeSavesText} Each saves {25} items per folder.";
+        : $"{FreeSavesText} Each saves 25 items per folder.";
 
     public string DemoTitle => DemoUsedUp ? "Your free saves are used up" : "Free demo: " + FreeSavesText;
 
     public string DemoText => DemoUsedUp
         ? "You can still open and preview any file. To save it, buy a license: email us and we will send your key."
-        : $"The demo saves the first {25} items of every folder so you can check the result " +
-          $"in Outlook. The full version saves everything.";
+        : "The demo saves the first 25 items of every folder so you can check the result " +
+          "in Outlook. The full version saves everything.";
 
     /// <summary>Activates a license key entered by the customer. Returns the new status.</summary>
     public async Task<LicenseStatus> ActivateAsync(string key)
